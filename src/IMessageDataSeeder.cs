@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using JetBrains.Annotations;
-using Verto.Vcp.DataSeeding;
 using Verto.Vcp.DependencyInjection;
 
 namespace EvreVex.Vcp.MessageService;

@@ -8,7 +8,6 @@ using Verto.Vcp.BackgroundWorkers;
 using Verto.Vcp.Caching;
 using Verto.Vcp.DependencyInjection;
 using Verto.Vcp.Localization;
-using Verto.Vcp.Localization.Resources.VcpUi;
 using Verto.Vcp.Modularity;
 using Verto.Vcp.ObjectExtending.Modularity;
 using EvreVex.Vcp.IM.Localization;

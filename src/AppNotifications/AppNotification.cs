@@ -72,6 +72,19 @@ public class AppNotification : FullAuditedAggregateRoot<Guid>, IMultiTenant
     /// </summary>
     public DateTime? SendCompletedAt { get; protected set; }
 
+    /// <summary>
+    /// Earliest time for the next processing pass.
+    /// </summary>
+    public DateTime? ProcessAfterDateTime { get; set; }
+
+    /// <summary>
+    /// When the statistics are next synced from the recipient rows, and whether that sync may
+    /// complete the notification.
+    /// </summary>
+    public DateTime? NextSyncTime { get; protected set; }
+
+    public bool TryMarkCompleted { get; protected set; }
+
     protected AppNotification()
     {
 
@@ -125,6 +138,28 @@ public class AppNotification : FullAuditedAggregateRoot<Guid>, IMultiTenant
     {
         Status = AppNotificationStatus.Processing;
         SendStartedAt = time;
+    }
+
+    /// <summary>
+    /// Sets Processing without stamping a start time, unlike MarkAsProcessing.
+    /// </summary>
+    public void SetProcessing()
+    {
+        Status = AppNotificationStatus.Processing;
+    }
+
+    public void SetAppNotificationNextSyncTime(DateTime? nextSyncTime, bool tryMarkCompleted = false)
+    {
+        NextSyncTime = nextSyncTime;
+        TryMarkCompleted = tryMarkCompleted;
+    }
+
+    /// <summary>
+    /// Every recipient row has been handled.
+    /// </summary>
+    public void MarkAsSent()
+    {
+        Status = AppNotificationStatus.Sent;
     }
 
     /// <summary>

@@ -63,19 +63,19 @@ public class AppNotificationCompletionWorker : AsyncPeriodicBackgroundWorkerBase
                 using (var uow = unitOfWorkManager.Begin())
                 {
                     // 查询正在发送中的通知
-                    var notifications = await notificationRepository.GetListByStatusAsync(AppNotificationStatus.Processing, Options.MaxBatchSize).ConfigureAwait(false);
+                    var notifications = await notificationRepository.GetProcessingNotificationsAsync(0, Options.MaxBatchSize).ConfigureAwait(false);
                     checkCount = notifications.Count;
 
                     foreach (var notification in notifications)
                     {
                         // 统计该通知下的总数
-                        var totalUsers = await notificationUserRepository.GetCountAsync(notificationId: notification.Id).ConfigureAwait(false);
+                        var totalUsers = await notificationUserRepository.GetCountByAppNotificationIdAsync(notification.Id).ConfigureAwait(false);
 
                         // 统计该通知下的已读数(成功)
-                        var readCount = await notificationUserRepository.GetCountAsync(notificationId: notification.Id, isRead: true).ConfigureAwait(false);
+                        var readCount = await notificationUserRepository.GetCountByAppNotificationIdAsync(notification.Id, AppNotificationUserStatus.Sent).ConfigureAwait(false);
 
                         // 统计该通知下的未读数(已发送但未接收)
-                        var unReadCount = await notificationUserRepository.GetCountAsync(notificationId: notification.Id, isRead: false).ConfigureAwait(false);
+                        var unReadCount = await notificationUserRepository.GetCountByAppNotificationIdAsync(notification.Id, AppNotificationUserStatus.Failed).ConfigureAwait(false);
 
                         // 更新主通知表的计数器
                         notification.IncrementSuccessCount(readCount - notification.SuccessCount);

@@ -14,7 +14,6 @@ using Verto.Vcp.DependencyInjection;
 using Verto.Vcp.Domain.Services;
 using Verto.Vcp.EventBus.Distributed;
 using Verto.Vcp.Guids;
-using Verto.Vcp.Security;
 using Verto.Vcp.Uow;
 using EvreVex.Vcp.Notifications;
 using EvreVex.Vcp.Notifications.AppNotifications;
@@ -162,7 +161,7 @@ public partial class AppNotificationManager : DomainService, ITransientDependenc
                         // One token lookup per batch rather than per user; users missing from the
                         // result get null tokens and are recorded as skipped further down.
                         var userDeviceTokens = await UserDeviceTokenStore
-                            .GetAllUserTokensAsync(userIds, cancellationToken)
+                            .GetBindRegistrationTokensByUserAsync(userIds, cancellationToken)
                             .ConfigureAwait(false);
 
                         foreach (var user in batch)
@@ -293,7 +292,10 @@ public partial class AppNotificationManager : DomainService, ITransientDependenc
 
     public virtual async Task CompleteUserPreparationAsync(Guid appNotificationId, Guid? tenantId, CancellationToken cancellationToken = default)
     {
-        await Task.CompletedTask.ConfigureAwait(false);
+        var appNotification = await AppNotificationRepository.GetAsync(appNotificationId, cancellationToken: cancellationToken).ConfigureAwait(false);
+        var recipientCount = await AppNotificationUserRepository.GetCountByAppNotificationIdAsync(appNotificationId, cancellationToken: cancellationToken).ConfigureAwait(false);
+        appNotification.SetTotalUsers(recipientCount);
+        await AppNotificationRepository.UpdateAsync(appNotification, autoSave: true, cancellationToken: cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -437,9 +439,9 @@ public partial class AppNotificationManager : DomainService, ITransientDependenc
         int batchSize,
         CancellationToken cancellationToken = default)
     {
-        var pendingUsers = await AppNotificationUserRepository.GetPendingByNotificationIdAsync(
+        var pendingUsers = await AppNotificationUserRepository.GetPendingByAppNotificationIdAsync(
             appNotification.Id,
-            take: batchSize,
+            maxResultCount: batchSize,
             cancellationToken: cancellationToken).ConfigureAwait(false);
 
         if (pendingUsers.Count == 0)
@@ -480,12 +482,12 @@ public partial class AppNotificationManager : DomainService, ITransientDependenc
 
                 if (result.IsSuccess)
                 {
-                    user.MarkAsSent(Clock.Now);
+                    user.MarkAsSent(result.MessageId, Clock.Now, result.Token);
                     successCount++;
                 }
                 else
                 {
-                    user.MarkAsFailed(result.ErrorMessage, Clock.Now, result.FailureReason);
+                    user.MarkAsFailed(Clock.Now, result.FailureReason, result.ErrorMessage, result.Token);
                     failedCount++;
 
                     if (result.IsInvalidToken)
@@ -508,9 +510,9 @@ public partial class AppNotificationManager : DomainService, ITransientDependenc
             // skipped rows and rows with no result.
             await StatisticsCache.IncrementSentCountAsync(appNotification.Id, pendingUsers.Count, cancellationToken).ConfigureAwait(false);
             
-            appNotification.SentCount += pendingUsers.Count;
-            appNotification.SuccessCount += successCount;
-            appNotification.FailedCount += failedCount;
+            appNotification.IncrementSentCount(pendingUsers.Count);
+            appNotification.IncrementSuccessCount(successCount);
+            appNotification.IncrementFailedCount(failedCount);
             await AppNotificationRepository.UpdateAsync(appNotification, cancellationToken: cancellationToken).ConfigureAwait(false);
 
             // The progress event carries the counts for this batch only, not running totals.

@@ -336,7 +336,7 @@ public class AppNotificationStatisticsCache : DomainService, ITransientDependenc
 
         // Get the latest statistics from AppNotificationUser table (single source of truth)
 
-        var userStats = await AppNotificationUserRepository.GetStatisticsAsync(appNotificationId, cancellationToken);
+        var userStats = await AppNotificationUserRepository.GetStatisticsByAppNotificationIdAsync(appNotificationId, cancellationToken);
         var appNotification = await AppNotificationRepository.GetAsync(appNotificationId, cancellationToken: cancellationToken);
         if (appNotification == null)
         {

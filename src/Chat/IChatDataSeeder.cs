@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using JetBrains.Annotations;
-using Verto.Vcp.DataSeeding;
 using Verto.Vcp.DependencyInjection;
 using Verto.Vcp.Users;
 

@@ -333,7 +333,7 @@ public class NotificationSendStatisticsCache : DomainService, ITransientDependen
     }
 
     /// <summary>
-    /// Syncs all active notification sends (InProgress status) to database during shutdown.
+    /// Syncs all active notification sends (Processing status) to database during shutdown.
     /// Should be called to prevent statistics loss on graceful shutdown.
     /// </summary>
     public virtual async Task SyncAllActiveNotificationSendsAsync(
@@ -347,9 +347,9 @@ public class NotificationSendStatisticsCache : DomainService, ITransientDependen
                 cancellationToken: cancellationToken);
 
             // Filtering happens in memory after loading every send, and only sends still
-            // InProgress are written back.
+            // Processing are written back.
             var activeNotificationSends = allNotificationSends
-                .Where(ns => ns.Status == NotificationSendStatus.InProgress)
+                .Where(ns => ns.Status == NotificationSendStatus.Processing)
                 .ToList();
 
             if (!activeNotificationSends.Any())

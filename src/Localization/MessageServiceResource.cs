@@ -1,0 +1,5 @@
+namespace EvreVex.Vcp.MessageService.Localization;
+
+public class MessageServiceResource
+{
+}
