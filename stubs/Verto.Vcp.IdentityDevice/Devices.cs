@@ -19,10 +19,6 @@ public class Device : Entity<Guid>
 
     public bool IsActive { get; protected set; }
 
-    protected Device()
-    {
-    }
-
     public Device(Guid id, Guid userId, string apnToken, bool isActive = true) : base(id)
     {
         UserId = userId;

@@ -46,7 +46,7 @@ public class UnitOfWorkManager : IUnitOfWorkManager, ISingletonDependency
             return new JoinedUnitOfWork(outer);
         }
 
-        var unitOfWork = new UnitOfWork(outer, () => _current.Value = outer);
+        var unitOfWork = new UnitOfWork(() => _current.Value = outer);
         _current.Value = unitOfWork;
         return unitOfWork;
     }
@@ -82,11 +82,8 @@ public class UnitOfWork : IUnitOfWork
     private readonly List<Func<Task>> _completedHandlers = new();
     private readonly Action _end;
 
-    public UnitOfWork Outer { get; }
-
-    public UnitOfWork(UnitOfWork outer, Action end)
+    public UnitOfWork(Action end)
     {
-        Outer = outer;
         _end = end;
     }
 
