@@ -75,7 +75,8 @@ public class AppNotificationCompletionWorker : AsyncPeriodicBackgroundWorkerBase
                         var readCount = await notificationUserRepository.GetCountByAppNotificationIdAsync(notification.Id, AppNotificationUserStatus.Sent).ConfigureAwait(false);
 
                         // 统计该通知下的未读数(已发送但未接收)
-                        var unReadCount = await notificationUserRepository.GetCountByAppNotificationIdAsync(notification.Id, AppNotificationUserStatus.Failed).ConfigureAwait(false);
+                        var unReadCount = await notificationUserRepository.GetCountByAppNotificationIdAsync(notification.Id, AppNotificationUserStatus.Failed).ConfigureAwait(false)
+                            + await notificationUserRepository.GetCountByAppNotificationIdAsync(notification.Id, AppNotificationUserStatus.Skipped).ConfigureAwait(false);
 
                         // 更新主通知表的计数器
                         notification.IncrementSuccessCount(readCount - notification.SuccessCount);

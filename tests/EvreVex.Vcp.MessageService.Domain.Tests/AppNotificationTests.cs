@@ -89,6 +89,10 @@ public class AppNotificationTests
             {
                 row.MarkAsFailed(DateTime.Now, "SendError", "failed", "token");
             }
+            else if (status == AppNotificationUserStatus.Skipped)
+            {
+                row.MarkAsSkipped("NoToken");
+            }
 
             await host.Services.GetRequiredService<IAppNotificationUserRepository>().InsertAsync(row);
         }
@@ -217,7 +221,7 @@ public class AppNotificationTests
         {
             ["Vcp:AppNotifications:Workers:Completion:CheckIntervalSeconds"] = "1"
         });
-        var done = await InsertProcessingAsync(host, AppNotificationUserStatus.Sent, AppNotificationUserStatus.Sent, AppNotificationUserStatus.Failed);
+        var done = await InsertProcessingAsync(host, AppNotificationUserStatus.Sent, AppNotificationUserStatus.Sent, AppNotificationUserStatus.Failed, AppNotificationUserStatus.Skipped);
         var open = await InsertProcessingAsync(host, AppNotificationUserStatus.Sent, AppNotificationUserStatus.Pending);
         await host.StartAsync();
 
@@ -225,7 +229,7 @@ public class AppNotificationTests
         await TestHost.WaitUntilAsync(async () => (await GetAsync(host, open.Id)).SuccessCount == 1);
         await host.StopAsync();
 
-        Assert.Equal((3, 3, 2, 1), (done.TotalUsers, done.SentCount, done.SuccessCount, done.FailedCount));
+        Assert.Equal((4, 4, 2, 2), (done.TotalUsers, done.SentCount, done.SuccessCount, done.FailedCount));
         Assert.Equal(AppNotificationStatus.Processing, open.Status);
     }
 
