@@ -88,6 +88,13 @@ public class NotificationSendProcessorWorker : AsyncPeriodicBackgroundWorkerBase
                         notification.Id,
                         notification.NotificationName);
 
+                    // Only stuck sends come back Processing; set back to Pending, they are started again.
+                    if (notification.Status == NotificationSendStatus.Processing)
+                    {
+                        notification.UpdateStatus(NotificationSendStatus.Pending);
+                        await notificationSendRepository.UpdateAsync(notification);
+                    }
+
                     await notificationSendManager.SendNotificationAsync(
                         notification.Id,
                         workerContext.CancellationToken);

@@ -160,12 +160,17 @@ public class NotificationSendTests
     {
         using var host = Build(2, services => services.Configure<NotificationSendProcessorWorkerOptions>(o => o.CheckIntervalSeconds = 1));
         var send = await CreateAsync(host);
+        var stuck = await CreateAsync(host);
+        stuck.MarkAsProcessing(DateTime.Now.AddMinutes(-31));
         await host.StartAsync();
 
-        await TestHost.WaitUntilAsync(async () => (await GetAsync(host, send.Id)).Status == NotificationSendStatus.Completed);
-        await host.StopAsync();
+        foreach (var id in new[] { send.Id, stuck.Id })
+        {
+            await TestHost.WaitUntilAsync(async () => (await GetAsync(host, id)).Status == NotificationSendStatus.Completed);
+            Assert.All(await UsersAsync(host, id), u => Assert.Equal(NotificationSendUserStatus.Sent, u.Status));
+        }
 
-        Assert.All(await UsersAsync(host, send.Id), u => Assert.Equal(NotificationSendUserStatus.Sent, u.Status));
+        await host.StopAsync();
     }
 
     [Fact]
