@@ -42,6 +42,7 @@ public class AppNotificationStatisticsCache : DomainService, ITransientDependenc
         int count = 1,
         CancellationToken cancellationToken = default)
     {
+        await using var lockHandle = await AcquireStatisticsLockAsync(appNotificationId, cancellationToken);
         var cacheKey = AppNotificationStatisticsCacheItem.GetCacheKey(appNotificationId);
         var cacheItem = await Cache.GetAsync(cacheKey, cancellationToken: cancellationToken);
 
@@ -61,6 +62,7 @@ public class AppNotificationStatisticsCache : DomainService, ITransientDependenc
                 SentCount = appNotification.SentCount,
                 SuccessCount = appNotification.SuccessCount,
                 FailedCount = appNotification.FailedCount,
+                PendingCount = await AppNotificationUserRepository.GetPendingCountAsync(appNotificationId, cancellationToken),
                 LastUpdated = Clock.Now,
                 LastSyncedToDatabase = Clock.Now,
                 Version = 1
@@ -90,8 +92,6 @@ public class AppNotificationStatisticsCache : DomainService, ITransientDependenc
         int count = 1,
         CancellationToken cancellationToken = default)
     {
-        // The result is the sum of sent, success and failed counts, not the new success count
-        // alone.
         return await IncrementCounterAsync(appNotificationId, item => item.SuccessCount += count, cancellationToken);
     }
 
@@ -114,6 +114,7 @@ public class AppNotificationStatisticsCache : DomainService, ITransientDependenc
         int count = 1,
         CancellationToken cancellationToken = default)
     {
+        await using var lockHandle = await AcquireStatisticsLockAsync(appNotificationId, cancellationToken);
         var cacheKey = AppNotificationStatisticsCacheItem.GetCacheKey(appNotificationId);
         var cacheItem = await Cache.GetAsync(cacheKey, cancellationToken: cancellationToken);
 
@@ -266,6 +267,8 @@ public class AppNotificationStatisticsCache : DomainService, ITransientDependenc
         Guid appNotificationId,
         CancellationToken cancellationToken = default)
     {
+        // Held until the synced item is written back, so no increment made meanwhile is lost.
+        await using var lockHandle = await AcquireStatisticsLockAsync(appNotificationId, cancellationToken);
         var cacheKey = AppNotificationStatisticsCacheItem.GetCacheKey(appNotificationId);
         var cacheItem = await Cache.GetAsync(cacheKey, cancellationToken: cancellationToken);
 
@@ -472,9 +475,10 @@ public class AppNotificationStatisticsCache : DomainService, ITransientDependenc
     /// </summary>
     protected virtual async Task<int> IncrementCounterAsync(
         Guid appNotificationId,
-        Action<AppNotificationStatisticsCacheItem> incrementAction,
+        Func<AppNotificationStatisticsCacheItem, int> incrementAction,
         CancellationToken cancellationToken = default)
     {
+        await using var lockHandle = await AcquireStatisticsLockAsync(appNotificationId, cancellationToken);
         var cacheKey = AppNotificationStatisticsCacheItem.GetCacheKey(appNotificationId);
         var cacheItem = await Cache.GetAsync(cacheKey, cancellationToken: cancellationToken);
 
@@ -487,8 +491,6 @@ public class AppNotificationStatisticsCache : DomainService, ITransientDependenc
                 throw new InvalidOperationException($"AppNotification {appNotificationId} not found");
             }
 
-            // A new item built here leaves PendingCount at its default, unlike the pending path,
-            // which loads it from the user rows.
             cacheItem = new AppNotificationStatisticsCacheItem
             {
                 AppNotificationId = appNotification.Id,
@@ -496,6 +498,7 @@ public class AppNotificationStatisticsCache : DomainService, ITransientDependenc
                 SentCount = appNotification.SentCount,
                 SuccessCount = appNotification.SuccessCount,
                 FailedCount = appNotification.FailedCount,
+                PendingCount = await AppNotificationUserRepository.GetPendingCountAsync(appNotificationId, cancellationToken),
                 LastUpdated = Clock.Now,
                 LastSyncedToDatabase = Clock.Now,
                 Version = 1
@@ -503,7 +506,7 @@ public class AppNotificationStatisticsCache : DomainService, ITransientDependenc
         }
 
         // Apply increment
-        incrementAction(cacheItem);
+        var result = incrementAction(cacheItem);
         cacheItem.LastUpdated = Clock.Now;
         cacheItem.Version++;
 
@@ -512,9 +515,19 @@ public class AppNotificationStatisticsCache : DomainService, ITransientDependenc
             AbsoluteExpirationRelativeToNow = CacheExpiration
         }, cancellationToken: cancellationToken);
 
-        // The return value is the total of all three counters whatever the action changed. With
-        // sent 10, success 6 and failed 2, the result is 18.
-        return cacheItem.SentCount + cacheItem.SuccessCount + cacheItem.FailedCount;
+        return result;
+    }
+
+    /// <summary>
+    /// The notification's statistics lock, also taken by RefreshStatisticsFromUsersAsync, so reads
+    /// and writes of its cache item do not overlap. Throws when it is not acquired in time.
+    /// </summary>
+    protected virtual async Task<IVcpDistributedLockHandle> AcquireStatisticsLockAsync(
+        Guid appNotificationId,
+        CancellationToken cancellationToken = default)
+    {
+        return await DistributedLock.TryAcquireAsync($"stats_sync_{appNotificationId}", TimeSpan.FromSeconds(10), cancellationToken)
+            ?? throw new InvalidOperationException($"Could not acquire the statistics lock of AppNotification {appNotificationId}");
     }
 
     #endregion

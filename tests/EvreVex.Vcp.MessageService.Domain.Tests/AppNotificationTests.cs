@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Verto.Vcp.BackgroundJobs;
@@ -238,10 +239,11 @@ public class AppNotificationTests
     {
         using var host = TestHost.Build();
         var cache = host.Services.GetRequiredService<AppNotificationStatisticsCache>();
-        var notification = await InsertProcessingAsync(host);
+        var notification = await InsertProcessingAsync(host, AppNotificationUserStatus.Pending);
 
-        await cache.IncrementSentCountAsync(notification.Id, 5);
         await cache.IncrementSuccessCountAsync(notification.Id, 3);
+        Assert.Equal(1, await cache.GetPendingCountAsync(notification.Id));
+        await cache.IncrementSentCountAsync(notification.Id, 5);
         await cache.IncrementFailedCountAsync(notification.Id, 2);
         Assert.Equal(0, notification.SentCount);
         await cache.SyncToDatabaseAsync(notification.Id);
@@ -249,10 +251,30 @@ public class AppNotificationTests
         Assert.Equal((5, 3, 2), (notification.SentCount, notification.SuccessCount, notification.FailedCount));
         await cache.ClearCacheAsync(notification.Id);
         Assert.Equal(5, (await cache.GetStatisticsAsync(notification.Id)).SentCount);
+        await cache.ClearCacheAsync(notification.Id);
+        await cache.IncrementSentCountAsync(notification.Id);
+        Assert.Equal(1, await cache.GetPendingCountAsync(notification.Id));
 
         var missingId = Guid.NewGuid();
         await Assert.ThrowsAsync<InvalidOperationException>(() => cache.IncrementSuccessCountAsync(missingId));
         Assert.Null(await cache.GetStatisticsAsync(missingId));
+    }
+
+    [Fact]
+    public async Task Statistics_cache_loses_no_increment_to_concurrent_increments_and_syncs()
+    {
+        using var host = TestHost.Build(configureServices: services => services.AddSingleton<IDistributedCache, SlowDistributedCache>());
+        var notification = await InsertProcessingAsync(host);
+
+        var increments = Task.WhenAll(Enumerable.Range(0, 30).Select(_ => host.Services.GetRequiredService<AppNotificationStatisticsCache>().IncrementSuccessCountAsync(notification.Id)));
+        while (!increments.IsCompleted)
+        {
+            await host.Services.GetRequiredService<AppNotificationStatisticsCache>().SyncToDatabaseAsync(notification.Id);
+        }
+
+        await increments;
+        await host.Services.GetRequiredService<AppNotificationStatisticsCache>().SyncToDatabaseAsync(notification.Id);
+        Assert.Equal(30, notification.SuccessCount);
     }
 
     [Fact]

@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Extensions.Caching.Distributed;
+using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Options;
 using Verto.Vcp.BackgroundJobs;
 using Verto.Vcp.IdentityDevice.Devices;
 using Verto.Vcp.Modularity;
@@ -68,4 +72,36 @@ public static class TestHost
             await Task.Delay(100);
         }
     }
+}
+
+/// <summary>
+/// A distributed memory cache whose reads and writes take a moment, so that callers started together overlap.
+/// </summary>
+public class SlowDistributedCache : IDistributedCache
+{
+    private readonly MemoryDistributedCache _cache = new(Options.Create(new MemoryDistributedCacheOptions()));
+
+    public async Task<byte[]> GetAsync(string key, CancellationToken token = default)
+    {
+        await Task.Delay(1, token);
+        return await _cache.GetAsync(key, token);
+    }
+
+    public byte[] Get(string key) => _cache.Get(key);
+
+    public void Set(string key, byte[] value, DistributedCacheEntryOptions options) => _cache.Set(key, value, options);
+
+    public async Task SetAsync(string key, byte[] value, DistributedCacheEntryOptions options, CancellationToken token = default)
+    {
+        await Task.Delay(1, token);
+        await _cache.SetAsync(key, value, options, token);
+    }
+
+    public void Refresh(string key) => _cache.Refresh(key);
+
+    public Task RefreshAsync(string key, CancellationToken token = default) => _cache.RefreshAsync(key, token);
+
+    public void Remove(string key) => _cache.Remove(key);
+
+    public Task RemoveAsync(string key, CancellationToken token = default) => _cache.RemoveAsync(key, token);
 }
