@@ -39,10 +39,15 @@ public class AppNotificationStatisticsShutdownSyncService : IHostedService, ISin
             try
             {
                 // Synchronous call to ensure data is saved before shutdown
-                StatisticsCache.SyncAllActiveNotificationsAsync(CancellationToken.None)
-                    .Wait(TimeSpan.FromSeconds(30), CancellationToken.None);
-                
-                Logger.LogInformation("Cache synchronization completed successfully");
+                if (StatisticsCache.SyncAllActiveNotificationsAsync(CancellationToken.None)
+                    .Wait(TimeSpan.FromSeconds(30), CancellationToken.None))
+                {
+                    Logger.LogInformation("Cache synchronization completed successfully");
+                }
+                else
+                {
+                    Logger.LogWarning("Cache synchronization did not complete within 30 seconds");
+                }
             }
             catch (Exception ex)
             {

@@ -241,13 +241,17 @@ public partial class NotificationSendManager : DomainService, ITransientDependen
             Logger.LogError(ex, "Error sending NotificationSend {NotificationSendId}", notificationSendId);
             using (var uow = UnitOfWorkManager!.Begin())
             {
-                // Reloads the row so Failed is written over the current stored state.
-                notificationSend = await NotificationSendRepository.GetAsync(notificationSendId, includeDetails: true, cancellationToken)
+                // Reloads the row so Failed is written over the current stored state. The caller's
+                // token is not passed, so a cancelled send is still saved as Failed.
+                notificationSend = await NotificationSendRepository.GetAsync(notificationSendId, includeDetails: true, CancellationToken.None)
                     .ConfigureAwait(false);
                 notificationSend.MarkAsFailed(Clock.Now);
-                await NotificationSendRepository.UpdateAsync(notificationSend, false, cancellationToken).ConfigureAwait(false);
+                await NotificationSendRepository.UpdateAsync(notificationSend, false, CancellationToken.None).ConfigureAwait(false);
                 await uow.CompleteAsync().ConfigureAwait(false);
             }
+
+            // Drops the cached Processing copy, so a retry reads the Failed send and starts again.
+            NotificationSendMemoryCache.Remove(cacheKey);
             // Rethrows after saving Failed, so the caller still receives the original exception.
             throw;
         }

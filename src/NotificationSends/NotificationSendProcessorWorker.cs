@@ -113,8 +113,9 @@ public class NotificationSendProcessorWorker : AsyncPeriodicBackgroundWorkerBase
             }
 
             // Changes made by every send in the batch are committed together only here, after the
-            // loop.
-            await uow.CompleteAsync(workerContext.CancellationToken);
+            // loop. The worker's token is not passed, so a stop that broke the loop does not undo
+            // the sends already made.
+            await uow.CompleteAsync();
         }
     }
 }

@@ -47,6 +47,7 @@ public class NotificationSendStatisticsCache : DomainService, ITransientDependen
         int count = 1,
         CancellationToken cancellationToken = default)
     {
+        await using var lockHandle = await AcquireStatisticsLockAsync(notificationSendId, cancellationToken);
         var cacheKey = NotificationSendStatisticsCacheItem.GetCacheKey(notificationSendId);
         var cacheItem = await Cache.GetAsync(cacheKey, cancellationToken: cancellationToken);
 
@@ -68,14 +69,14 @@ public class NotificationSendStatisticsCache : DomainService, ITransientDependen
                 SentCount = notificationSend.SentCount,
                 SuccessCount = notificationSend.SuccessCount,
                 FailedCount = notificationSend.FailedCount,
+                PendingCount = await NotificationSendUserRepository.GetPendingCountAsync(notificationSendId, cancellationToken),
                 LastUpdated = Clock.Now,
                 LastSyncedToDatabase = Clock.Now, // Initial load is already synced
                 Version = 1
             };
         }
 
-        // The read, modify and write are not atomic, so two concurrent callers can both read the
-        // same value and one increment is lost.
+        // The statistics lock keeps the read, modify and write of concurrent callers apart.
         cacheItem.SentCount += count;
         cacheItem.LastUpdated = Clock.Now;
         cacheItem.Version++;
@@ -127,6 +128,7 @@ public class NotificationSendStatisticsCache : DomainService, ITransientDependen
     {
         // Unlike the other counters, pending is seeded from the per-user records rather than from
         // the send itself.
+        await using var lockHandle = await AcquireStatisticsLockAsync(notificationSendId, cancellationToken);
         var cacheKey = NotificationSendStatisticsCacheItem.GetCacheKey(notificationSendId);
         var cacheItem = await Cache.GetAsync(cacheKey, cancellationToken: cancellationToken);
 
@@ -226,8 +228,6 @@ public class NotificationSendStatisticsCache : DomainService, ITransientDependen
         // Calculate pending from users
         var pendingCount = await NotificationSendUserRepository.GetPendingCountAsync(notificationSendId, cancellationToken);
 
-        // PendingCount is included here, while the increment paths for the other counters leave it
-        // at its default on a miss.
         cacheItem = new NotificationSendStatisticsCacheItem
         {
             NotificationSendId = notificationSend.Id,
@@ -282,6 +282,8 @@ public class NotificationSendStatisticsCache : DomainService, ITransientDependen
         Guid notificationSendId,
         CancellationToken cancellationToken = default)
     {
+        // Held until the synced item is written back, so no increment made meanwhile is lost.
+        await using var lockHandle = await AcquireStatisticsLockAsync(notificationSendId, cancellationToken);
         var cacheKey = NotificationSendStatisticsCacheItem.GetCacheKey(notificationSendId);
         var cacheItem = await Cache.GetAsync(cacheKey, cancellationToken: cancellationToken);
 
@@ -402,9 +404,10 @@ public class NotificationSendStatisticsCache : DomainService, ITransientDependen
     /// </summary>
     protected virtual async Task<int> IncrementCounterAsync(
         Guid notificationSendId,
-        Action<NotificationSendStatisticsCacheItem> incrementAction,
+        Func<NotificationSendStatisticsCacheItem, int> incrementAction,
         CancellationToken cancellationToken = default)
     {
+        await using var lockHandle = await AcquireStatisticsLockAsync(notificationSendId, cancellationToken);
         var cacheKey = NotificationSendStatisticsCacheItem.GetCacheKey(notificationSendId);
         var cacheItem = await Cache.GetAsync(cacheKey, cancellationToken: cancellationToken);
 
@@ -424,13 +427,14 @@ public class NotificationSendStatisticsCache : DomainService, ITransientDependen
                 SentCount = notificationSend.SentCount,
                 SuccessCount = notificationSend.SuccessCount,
                 FailedCount = notificationSend.FailedCount,
+                PendingCount = await NotificationSendUserRepository.GetPendingCountAsync(notificationSendId, cancellationToken),
                 LastUpdated = Clock.Now,
                 LastSyncedToDatabase = Clock.Now, // Initial load is already synced
                 Version = 1
             };
         }
 
-        incrementAction(cacheItem);
+        var result = incrementAction(cacheItem);
         cacheItem.LastUpdated = Clock.Now;
         cacheItem.Version++;
 
@@ -440,7 +444,18 @@ public class NotificationSendStatisticsCache : DomainService, ITransientDependen
             new DistributedCacheEntryOptions { AbsoluteExpirationRelativeToNow = CacheExpiration },
             cancellationToken: cancellationToken);
 
-        // This returns the sum of three counters, not the value just incremented.
-        return cacheItem.SentCount + cacheItem.SuccessCount + cacheItem.FailedCount;
+        return result;
+    }
+
+    /// <summary>
+    /// The send's statistics lock, so reads and writes of its cache item do not overlap. Throws
+    /// when it is not acquired in time.
+    /// </summary>
+    protected virtual async Task<IVcpDistributedLockHandle> AcquireStatisticsLockAsync(
+        Guid notificationSendId,
+        CancellationToken cancellationToken = default)
+    {
+        return await DistributedLock.TryAcquireAsync($"notification_send_stats_{notificationSendId}", TimeSpan.FromSeconds(10), cancellationToken)
+            ?? throw new InvalidOperationException($"Could not acquire the statistics lock of NotificationSend {notificationSendId}");
     }
 }

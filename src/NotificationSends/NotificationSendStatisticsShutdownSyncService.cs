@@ -38,11 +38,16 @@ public class NotificationSendStatisticsShutdownSyncService : IHostedService, ISi
             try
             {
                 // Block until sync completes or the timeout elapses
-                StatisticsCache.SyncAllActiveNotificationSendsAsync(
+                if (StatisticsCache.SyncAllActiveNotificationSendsAsync(
                     CancellationToken.None)
-                    .Wait(TimeSpan.FromSeconds(30), CancellationToken.None);
-
-                Logger.LogInformation("NotificationSend cache synchronization completed successfully");
+                    .Wait(TimeSpan.FromSeconds(30), CancellationToken.None))
+                {
+                    Logger.LogInformation("NotificationSend cache synchronization completed successfully");
+                }
+                else
+                {
+                    Logger.LogWarning("NotificationSend cache synchronization did not complete within 30 seconds");
+                }
             }
             catch (Exception ex)
             {

@@ -126,6 +126,7 @@ public abstract class InMemoryRepository<TEntity, TKey> : IRepository<TEntity, T
 
     public Task<TEntity> GetAsync(TKey id, bool includeDetails = true, CancellationToken cancellationToken = default)
     {
+        cancellationToken.ThrowIfCancellationRequested();
         return Task.FromResult(Store.Find<TEntity>(id));
     }
 

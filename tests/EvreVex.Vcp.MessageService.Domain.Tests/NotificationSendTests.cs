@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Verto.Vcp.BackgroundJobs;
@@ -17,7 +18,8 @@ namespace EvreVex.Vcp.MessageService.Domain.Tests;
 public class NotificationSendTests
 {
     /// <summary>
-    /// Throws Error for the user named FailingUserName and numbers the others' notifications.
+    /// Runs OnSend first, then throws Error for the user named FailingUserName and numbers the
+    /// others' notifications.
     /// </summary>
     private class FailingSender : INotificationSender
     {
@@ -25,9 +27,11 @@ public class NotificationSendTests
 
         public string FailingUserName { get; set; }
         public Exception Error { get; set; }
+        public Action OnSend { get; set; }
 
         public Task<long> SendAsync(string notificationName, NotificationTemplate template, UserIdentifier user, Guid? tenantId = null, NotificationSeverity severity = NotificationSeverity.Info)
         {
+            OnSend?.Invoke();
             if (user.UserName == FailingUserName)
             {
                 throw Error;
@@ -137,6 +141,12 @@ public class NotificationSendTests
         sender.Error = new HttpRequestException("gateway down");
         await Assert.ThrowsAsync<HttpRequestException>(() => manager.SendNotificationAsync(second.Id));
         Assert.Equal(NotificationSendStatus.Failed, (await GetAsync(host, second.Id)).Status);
+
+        var cancelled = await CreateAsync(host);
+        using var cancellation = new CancellationTokenSource();
+        sender.OnSend = cancellation.Cancel;
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => manager.SendNotificationAsync(cancelled.Id, cancellation.Token));
+        Assert.Equal(NotificationSendStatus.Failed, (await GetAsync(host, cancelled.Id)).Status);
     }
 
     [Fact]
@@ -191,6 +201,24 @@ public class NotificationSendTests
         await cache.IncrementFailedCountAsync(processing.Id, 3);
         await host.StopAsync();
         Assert.Equal(3, processing.FailedCount);
+        Assert.Equal(1, await cache.GetPendingCountAsync(pending.Id));
+    }
+
+    [Fact]
+    public async Task Statistics_cache_loses_no_increment_to_concurrent_increments_and_syncs()
+    {
+        using var host = Build(1, services => services.AddSingleton<IDistributedCache, SlowDistributedCache>());
+        var send = await CreateAsync(host);
+
+        var increments = Task.WhenAll(Enumerable.Range(0, 30).Select(_ => host.Services.GetRequiredService<NotificationSendStatisticsCache>().IncrementSuccessCountAsync(send.Id)));
+        while (!increments.IsCompleted)
+        {
+            await host.Services.GetRequiredService<NotificationSendStatisticsCache>().SyncToDatabaseAsync(send.Id);
+        }
+
+        await increments;
+        await host.Services.GetRequiredService<NotificationSendStatisticsCache>().SyncToDatabaseAsync(send.Id);
+        Assert.Equal(30, send.SuccessCount);
     }
 
     [Fact]
