@@ -75,7 +75,8 @@ public static class TestHost
 }
 
 /// <summary>
-/// A distributed memory cache whose reads and writes take a moment, so that callers started together overlap.
+/// A distributed memory cache whose reads and writes take a moment, so that callers started
+/// together overlap.
 /// </summary>
 public class SlowDistributedCache : IDistributedCache
 {
