@@ -460,7 +460,7 @@ public partial class AppNotificationManager : DomainService, ITransientDependenc
             // first result is kept, and rows that share that token all get the same outcome.
             var resultsByToken = results
                 .Where(r => !string.IsNullOrWhiteSpace(r.Token))
-                .GroupBy(r => r.Token!)
+                .GroupBy(r => r.Token)
                 .ToDictionary(g => g.Key, g => g.First());
 
             foreach (var user in pendingUsers)

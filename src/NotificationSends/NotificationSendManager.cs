@@ -90,7 +90,7 @@ public partial class NotificationSendManager : DomainService, ITransientDependen
         await NotificationSendRepository.InsertAsync(notificationSend, false, cancellationToken).ConfigureAwait(false);
 
         // Skip 0 and take int.MaxValue, so the whole crowd is loaded in one call.
-        var (notificationCount, users) = await UserCrowdManager.GetUsersAsync(userCrowdCluster, userCrowd, 0, int.MaxValue)
+        var (_, users) = await UserCrowdManager.GetUsersAsync(userCrowdCluster, userCrowd, 0, int.MaxValue)
             .ConfigureAwait(false);
 
         // An empty crowd ends here: the send is stored as Failed, with TotalUsers set to 0 and no
@@ -143,7 +143,7 @@ public partial class NotificationSendManager : DomainService, ITransientDependen
         // before every status change.
         if (!NotificationSendMemoryCache.TryGetValue(cacheKey, out NotificationSend? notificationSend))
         {
-            using (var uow = UnitOfWorkManager!.Begin())
+            using (var uow = UnitOfWorkManager.Begin())
             {
                 notificationSend = await NotificationSendRepository.GetAsync(notificationSendId, includeDetails: true, cancellationToken)
                     .ConfigureAwait(false);
@@ -172,7 +172,7 @@ public partial class NotificationSendManager : DomainService, ITransientDependen
 
         // Processing is committed in its own unit of work before any batch runs, so the stored
         // status changes before sending begins.
-        using (var uow = UnitOfWorkManager!.Begin())
+        using (var uow = UnitOfWorkManager.Begin())
         {
             notificationSend = await NotificationSendRepository.GetAsync(notificationSendId, includeDetails: true, cancellationToken)
                 .ConfigureAwait(false);
@@ -210,7 +210,7 @@ public partial class NotificationSendManager : DomainService, ITransientDependen
 
             // Reloads the row in a new unit of work, so Completed is written over the latest
             // stored state rather than the in-memory copy.
-            using (var uow = UnitOfWorkManager!.Begin())
+            using (var uow = UnitOfWorkManager.Begin())
             {
                 notificationSend = await NotificationSendRepository.GetAsync(notificationSendId, includeDetails: true, cancellationToken)
                     .ConfigureAwait(false);
@@ -239,7 +239,7 @@ public partial class NotificationSendManager : DomainService, ITransientDependen
         catch (Exception ex)
         {
             Logger.LogError(ex, "Error sending NotificationSend {NotificationSendId}", notificationSendId);
-            using (var uow = UnitOfWorkManager!.Begin())
+            using (var uow = UnitOfWorkManager.Begin())
             {
                 // Reloads the row so Failed is written over the current stored state. The caller's
                 // token is not passed, so a cancelled send is still saved as Failed.
