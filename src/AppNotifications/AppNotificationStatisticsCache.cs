@@ -394,12 +394,6 @@ public class AppNotificationStatisticsCache : DomainService, ITransientDependenc
             Version = 1
         };
 
-        cacheItem.SentCount = appNotification.SentCount;
-        cacheItem.SuccessCount = appNotification.SuccessCount;
-        cacheItem.FailedCount = appNotification.FailedCount;
-        cacheItem.LastUpdated = Clock.Now;
-        cacheItem.LastSyncedToDatabase = Clock.Now;
-
         var cacheKey = AppNotificationStatisticsCacheItem.GetCacheKey(appNotificationId);
         await Cache.SetAsync(cacheKey, cacheItem, new DistributedCacheEntryOptions
         {
