@@ -1,6 +1,6 @@
-// The start: a console host that does the host's part for the message-service domain module. It
-// loads the module, seeds crowd users and devices from appsettings.json, runs one call per job
-// family, prints what came back and stops.
+// A console host that does the host's part for the message-service domain module. It
+// loads the module, seeds crowd users and devices from appsettings.json, runs one call for each
+// kind of job, prints what came back and stops.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
