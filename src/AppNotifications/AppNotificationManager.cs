@@ -341,16 +341,12 @@ public partial class AppNotificationManager : DomainService, ITransientDependenc
         {
             var hasMore = true;
             var batchSize = 500;
-            var processedCount = 0;
 
             // The loop stops only when the repository reports no pending rows. Any pending row
             // that SendBatchAsync leaves untouched keeps the loop running.
             while (hasMore)
             {
                 await SendBatchAsync(appNotification, batchSize, cancellationToken).ConfigureAwait(false);
-                // processedCount grows by the full batch size, not by the rows actually handled,
-                // so after a batch of 120 rows it still rises by 500.
-                processedCount += batchSize;
                 
                 // Check if there are more pending users
                 var pendingCount = await AppNotificationUserRepository.GetPendingCountAsync(appNotificationId, cancellationToken).ConfigureAwait(false);
